@@ -1,0 +1,28 @@
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using MiveVo.Core.Ports;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace MiveVo.Desktop.Views;
+
+public sealed partial class MainWindow : Window
+{
+    private ISessionState? _session;
+
+    public MainWindow()
+    {
+        InitializeComponent();
+        // Tunnel with handledEventsToo reports activity even when a child control handles the key
+        // or click first.
+        AddHandler(KeyDownEvent, OnAnyActivity, RoutingStrategies.Tunnel, handledEventsToo: true);
+        AddHandler(PointerPressedEvent, OnAnyActivity, RoutingStrategies.Tunnel, handledEventsToo: true);
+    }
+
+    private void OnAnyActivity(object? sender, RoutedEventArgs e)
+    {
+        // Resolved lazily on first activity; if unregistered, nothing is notified.
+        _session ??= App.Services.GetService<ISessionState>();
+        _session?.NotifyActivity();
+    }
+}
