@@ -84,7 +84,7 @@ public sealed class ShelfPipeline : IShelfPipeline
                     shelf.AnalyzedPhotoCount++;
                     if (shelf.AnalyzedPhotoCount >= shelf.Photos.Count)
                     {
-                        shelf.Status = ShelfStatus.Analyzed;
+                        shelf.Status = ShelfStatus.ReadyForReview;
                     }
                 }
             }
@@ -96,13 +96,13 @@ public sealed class ShelfPipeline : IShelfPipeline
             if (failure is not null)
             {
                 // A failed photo still counts as processed. Without this, a shelf with any failure
-                // would never reach Analyzed. For example, with 3 photos and one failing, the
+                // would never reach ReadyForReview. For example, with 3 photos and one failing, the
                 // count still reaches 3.
                 shelf.AnalyzedPhotoCount++;
                 if (shelf.AnalyzedPhotoCount >= shelf.Photos.Count &&
                     shelf.Status == ShelfStatus.Analyzing)
                 {
-                    shelf.Status = ShelfStatus.Analyzed;
+                    shelf.Status = ShelfStatus.ReadyForReview;
                 }
             }
 

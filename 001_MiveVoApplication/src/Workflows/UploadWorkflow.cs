@@ -1,6 +1,7 @@
 using MiveVo.Core.Domain;
 using MiveVo.Core.Ports;
 using MiveVo.Core.Services;
+using MiveVo.Core.Wire;
 
 namespace MiveVo.Application.Workflows;
 
@@ -67,14 +68,14 @@ public sealed class UploadWorkflow
         }
 
         // A shelf that contributed cards to the upload is decided both locally and server-side;
-        // mark it Submitted so it leaves the reconcile set and stops appearing in the pending list.
+        // mark it Uploaded so it leaves the reconcile set and stops appearing in the pending list.
         var uploadedShelfIds = draft.Sources.Select(s => s.ShelfId).ToHashSet();
         // Shelves that contributed no rows keep their current status.
         foreach (var shelf in shelves)
         {
             if (uploadedShelfIds.Contains(shelf.Id))
             {
-                shelf.Status = ShelfStatus.Submitted;
+                shelf.Status = ShelfStatus.Uploaded;
             }
         }
 

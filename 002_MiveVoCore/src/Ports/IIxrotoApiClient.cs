@@ -16,7 +16,7 @@ public interface IIxrotoApiClient
     Task<(StockIntakeResultDto? Result, string? Error)> SubmitStockIntakeAsync(
         StockIntakeRequestDto request, CancellationToken cancellationToken);
 
-    /// <summary>Uploads one product image; returns the image URL.</summary>
+    /// <summary>Uploads one product image; returns null on success and the error text otherwise.</summary>
     Task<string?> UploadProductImageAsync(
         Guid productId, Guid storeId, byte[] jpegBytes, CancellationToken cancellationToken);
 }

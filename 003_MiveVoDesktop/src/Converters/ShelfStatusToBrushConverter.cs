@@ -22,7 +22,7 @@ public sealed class ShelfStatusToBrushConverter : IValueConverter
             {
                 ShelfStatus.Capturing => Capturing,
                 ShelfStatus.Analyzing => Analyzing,
-                ShelfStatus.Ready => Ready,
+                ShelfStatus.ReadyForReview => Ready,
                 ShelfStatus.Reviewed => Reviewed,
                 ShelfStatus.Uploaded => Uploaded,
                 _ => Capturing

@@ -15,7 +15,7 @@ public sealed class ShelfStatusToTextConverter : IValueConverter
             {
                 ShelfStatus.Capturing => "Съёмка",
                 ShelfStatus.Analyzing => "Анализ…",
-                ShelfStatus.Ready => "Готово к проверке",
+                ShelfStatus.ReadyForReview => "Готово к проверке",
                 ShelfStatus.Reviewed => "Проверено",
                 ShelfStatus.Uploaded => "Загружено",
                 _ => s.ToString()

@@ -85,7 +85,7 @@ public sealed partial class ReviewViewModel : ObservableObject
         if (CurrentShelf is null) return;
         // While the shelf is still being analysed, there is no session. RefreshCard then hides
         // both the card and the completion view.
-        if (CurrentShelf.Capture.Status is ShelfStatus.Pending or ShelfStatus.Analyzing)
+        if (CurrentShelf.Capture.Status is ShelfStatus.Capturing or ShelfStatus.Analyzing)
         {
             session = null;
             StatusHint = "Полка ещё анализируется — карточки появятся, когда анализ закончится.";
@@ -204,8 +204,7 @@ public sealed partial class ReviewViewModel : ObservableObject
             SalePrice: NewSalePrice.Value,
             CostPrice: NewCostPrice is > 0 ? NewCostPrice : null,
             Category: null,
-            ExpirationDate: DateOnly.FromDateTime(expiry.Date),
-            QuantityConfirmed: true);
+            Expiration: DateOnly.FromDateTime(expiry.Date));
         // An empty quantity field is submitted as 0.
         session.AddNewProduct(draft, NewQuantity ?? 0);
         CloseOverlays();
@@ -239,9 +238,9 @@ public sealed partial class ReviewViewModel : ObservableObject
             IsComplete = true;
             ReplaceBitmap(null);
             // Полка без оставшихся карточек закрывается — иначе она навсегда зависает в «На проверке».
-            if (CurrentShelf.Capture.Status == ShelfStatus.ReviewReady)
+            if (CurrentShelf.Capture.Status == ShelfStatus.ReadyForReview)
             {
-                CurrentShelf.Capture.Status = ShelfStatus.ReviewComplete;
+                CurrentShelf.Capture.Status = ShelfStatus.Reviewed;
                 CurrentShelf.Refresh();
             }
             return;

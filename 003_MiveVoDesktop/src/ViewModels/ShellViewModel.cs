@@ -84,7 +84,7 @@ public sealed partial class ShellViewModel : ObservableObject, IDisposable
         // Reviewed shelves are not offered again. With none left, the shell returns to the shelf
         // list.
         var next = Shelves.Items.FirstOrDefault(x =>
-            x.Capture.Status == Core.Domain.ShelfStatus.Analyzed &&
+            x.Capture.Status == Core.Domain.ShelfStatus.ReadyForReview &&
             !ReferenceEquals(x, Review.CurrentShelf));
         if (next is not null)
         {

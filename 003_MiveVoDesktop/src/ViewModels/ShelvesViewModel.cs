@@ -40,7 +40,7 @@ public sealed partial class ShelfItemViewModel : ObservableObject
     public ShelfStatus Status => Capture.Status;
     public string PhotoCountText => $"Фото: {Capture.Photos.Count}";
     public string DetectionsText => $"Найдено: {Capture.Detections.Count}";
-    public bool CanReview => Capture.Status is ShelfStatus.Analyzed or ShelfStatus.Reviewed;
+    public bool CanReview => Capture.Status is ShelfStatus.ReadyForReview or ShelfStatus.Reviewed;
 
     [ObservableProperty] private string? lastError;
 
@@ -53,14 +53,14 @@ public sealed partial class ShelfItemViewModel : ObservableObject
 
     public void Refresh()
     {
-        // Only Draft or Analyzing is promoted, so a Reviewed shelf is never moved back. An empty
-        // shelf is never promoted. Example: 3 photos with AnalyzedPhotoCount 3 becomes Analyzed,
+        // Only Capturing or Analyzing is promoted, so a Reviewed shelf is never moved back. An empty
+        // shelf is never promoted. Example: 3 photos with AnalyzedPhotoCount 3 becomes ReadyForReview,
         // and with 2 it stays Analyzing.
-        if (Capture.Status is ShelfStatus.Draft or ShelfStatus.Analyzing &&
+        if (Capture.Status is ShelfStatus.Capturing or ShelfStatus.Analyzing &&
             Capture.Photos.Count > 0 &&
             Capture.AnalyzedPhotoCount >= Capture.Photos.Count)
         {
-            Capture.Status = ShelfStatus.Analyzed;
+            Capture.Status = ShelfStatus.ReadyForReview;
         }
 
         OnPropertyChanged(nameof(Status));
@@ -151,7 +151,7 @@ public sealed partial class ShelvesViewModel : ObservableObject, IDisposable
 
             var photo = new ShelfPhoto(Guid.NewGuid(), path, DateTimeOffset.UtcNow);
             item.Capture.Photos.Add(photo);
-            // Any new photo puts a shelf back into Analyzing, including one that was Analyzed or
+            // Any new photo puts a shelf back into Analyzing, including one that was ReadyForReview or
             // Reviewed.
             item.Capture.Status = ShelfStatus.Analyzing;
             pipeline.Enqueue(item.Capture, photo);

@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace MiveVo.Desktop.Views;
+
+public sealed partial class ShelvesView : UserControl
+{
+    public ShelvesView()
+    {
+        InitializeComponent();
+    }
+}
