@@ -2,6 +2,7 @@ using Microsoft.Extensions.DependencyInjection;
 using MiveVo.Application.Workflows;
 using MiveVo.Core.Domain;
 using MiveVo.Core.Ports;
+using MiveVo.Infrastructure;
 
 namespace MiveVo.Tests;
 
@@ -52,11 +53,31 @@ public sealed class WorkflowTests
 
         await using var shortLived = await StandInServer.StartAsync("--TokenLifetime=00:00:01");
         var expiring = StandInServer.NewFolder();
-        await PairAsync(shortLived, expiring);
+        var (_, _, running) = await PairAsync(shortLived, expiring);
         await Task.Delay(1200);
+        // The first action after expiry ends the running session too.
+        running.NotifyActivity();
+        Assert.Null(running.Current);
         var later = shortLived.Compose(expiring);
         Assert.False(await later.GetRequiredService<PairingWorkflow>().TryRestoreAsync(CancellationToken.None));
         Assert.Null(later.GetRequiredService<ISessionState>().Current);
+    }
+
+    [Fact]
+    public void The_cache_is_encrypted_at_rest_and_refuses_tampered_entries()
+    {
+        var folder = StandInServer.NewFolder();
+        var cache = new EncryptedFileCache(folder);
+        cache.Set("session", "Аптека «Здоровье»"u8.ToArray());
+
+        Assert.Equal("Аптека «Здоровье»"u8.ToArray(), new EncryptedFileCache(folder).Get("session"));
+        var entry = Directory.GetFiles(folder, "*.bin").Single();
+        var stored = File.ReadAllBytes(entry);
+        Assert.DoesNotContain("Здоровье", System.Text.Encoding.UTF8.GetString(stored));
+        stored[^1] ^= 1;
+        File.WriteAllBytes(entry, stored);
+        Assert.Null(cache.Get("session"));
+        Assert.Null(cache.Get("snapshot"));
     }
 
     [Fact]
