@@ -31,14 +31,18 @@ public sealed class OnnxYoloObjectDetector : IObjectDetector, IDisposable
 
     public void Dispose()
     {
-        if (disposed)
+        // Under the gate, so a run in progress finishes before its session is freed.
+        lock (sessionGate)
         {
-            return;
-        }
+            if (disposed)
+            {
+                return;
+            }
 
-        disposed = true;
-        session?.Dispose();
-        session = null;
+            disposed = true;
+            session?.Dispose();
+            session = null;
+        }
     }
 
     private IReadOnlyList<CropBox> Detect(string imagePath, CancellationToken cancellationToken)
@@ -62,12 +66,16 @@ public sealed class OnnxYoloObjectDetector : IObjectDetector, IDisposable
             DenseTensor<float> tensor = BuildInputTensor(bitmap, scaledWidth, scaledHeight, padX, padY);
 
             cancellationToken.ThrowIfCancellationRequested();
-            InferenceSession inferenceSession = GetSession();
-            // Only the model's first input and first output are used.
-            string inputName = inferenceSession.InputMetadata.Keys.First();
-            using IDisposableReadOnlyCollection<DisposableNamedOnnxValue> results =
-                inferenceSession.Run([NamedOnnxValue.CreateFromTensor(inputName, tensor)]);
-            List<Detection> detections = ApplyNms(ParseDetections(results.First().AsTensor<float>()));
+            List<Detection> detections;
+            lock (sessionGate)
+            {
+                InferenceSession inferenceSession = GetSession();
+                // Only the model's first input and first output are used.
+                string inputName = inferenceSession.InputMetadata.Keys.First();
+                using IDisposableReadOnlyCollection<DisposableNamedOnnxValue> results =
+                    inferenceSession.Run([NamedOnnxValue.CreateFromTensor(inputName, tensor)]);
+                detections = ApplyNms(ParseDetections(results.First().AsTensor<float>()));
+            }
 
             var boxes = new List<CropBox>(detections.Count);
             foreach (Detection detection in detections)

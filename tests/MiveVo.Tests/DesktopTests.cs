@@ -107,6 +107,14 @@ public sealed class DesktopTests
         Assert.Null(upload.Error);
         Assert.Contains("создано товаров 1, обновлено 2, партий 3", upload.Report);
         Assert.Equal(ShelfStatus.Uploaded, shelf.Status);
+        Assert.False(upload.UploadCommand.CanExecute(null));
+
+        // Going over the uploaded shelf again puts none of its sent stock back into the upload.
+        shell.SelectedSectionIndex = 1;
+        review.ReviewAll = true;
+        review.ConfirmCommand.Execute(null);
+        shell.SelectedSectionIndex = 2;
+        Assert.False(upload.UploadCommand.CanExecute(null));
     }
 
     [AvaloniaFact]

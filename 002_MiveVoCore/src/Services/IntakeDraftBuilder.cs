@@ -7,7 +7,7 @@ namespace MiveVo.Core.Services;
 
 public static class IntakeDraftBuilder
 {
-    public static readonly DateOnly DefaultExpiration = DateOnly.FromDateTime(DateTime.Today.AddYears(1));
+    public static DateOnly DefaultExpiration => DateOnly.FromDateTime(DateTime.Today.AddYears(1));
 
     public sealed record Draft(StockIntakeRequestDto Request, IReadOnlyList<DetectedItem> Sources);
 

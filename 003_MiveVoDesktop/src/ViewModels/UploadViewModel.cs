@@ -58,9 +58,9 @@ public sealed partial class UploadViewModel : ObservableObject
             return;
         }
 
-        // Uploaded shelves are included along with reviewed ones.
+        // Only reviewed shelves are pending; an uploaded shelf's stock has already been sent.
         pendingShelves = shelves.Items
-            .Where(x => x.Capture.Status is ShelfStatus.Reviewed or ShelfStatus.Uploaded)
+            .Where(x => x.Capture.Status is ShelfStatus.Reviewed)
             .Select(x => x.Capture)
             .ToList();
         var draft = IntakeDraftBuilder.Build(
