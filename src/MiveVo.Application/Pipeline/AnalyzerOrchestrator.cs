@@ -144,7 +144,7 @@ public sealed class AnalyzerOrchestrator : IImageAnalyzer
             // Only matches scoring at least 0.8 are grouped. Example: three boxes matching product
             // A at 0.9, 0.85 and 0.95 become one card with quantity 3 and confidence 0.95, while a
             // 0.7 match stays a separate card.
-            if (best is null || best.Score < 0.8)
+            if (best is null || best.Score < ConfidencePolicy.SuggestFloor)
             {
                 result.Add(item); // unknown / unmatched stay as distinct cards for verification
                 continue;

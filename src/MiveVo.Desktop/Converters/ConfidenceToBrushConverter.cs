@@ -1,6 +1,7 @@
 using System.Globalization;
 using Avalonia.Data.Converters;
 using Avalonia.Media;
+using MiveVo.Core.Services;
 
 namespace MiveVo.Desktop.Converters;
 
@@ -17,9 +18,9 @@ public sealed class ConfidenceToBrushConverter : IValueConverter
     /// </summary>
     public static IBrush ForConfidence(double confidence) => confidence switch
     {
-        >= 0.95 => High,
-        >= 0.8 => Medium,
-        >= 0.5 => Low,
+        >= ConfidencePolicy.AutoConfirmFloor => High,
+        >= ConfidencePolicy.SuggestFloor => Medium,
+        >= ConfidencePolicy.UnknownCeiling => Low,
         _ => None
     };
 
@@ -28,9 +29,9 @@ public sealed class ConfidenceToBrushConverter : IValueConverter
     /// </summary>
     public static string LabelForConfidence(double confidence) => confidence switch
     {
-        >= 0.95 => "Точно",
-        >= 0.8 => "Похоже",
-        >= 0.5 => "Проверьте",
+        >= ConfidencePolicy.AutoConfirmFloor => "Точно",
+        >= ConfidencePolicy.SuggestFloor => "Похоже",
+        >= ConfidencePolicy.UnknownCeiling => "Проверьте",
         _ => "Неизвестный товар"
     };
 
