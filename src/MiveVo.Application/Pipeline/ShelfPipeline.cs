@@ -88,9 +88,9 @@ public sealed class ShelfPipeline : IShelfPipeline
                     }
                 }
             }
-            catch (Exception exn)
+            catch (Exception ex)
             {
-                failure = "Не удалось проанализировать фото: " + exn.Message;
+                failure = "Не удалось проанализировать фото: " + ex.Message;
             }
 
             if (failure is not null)

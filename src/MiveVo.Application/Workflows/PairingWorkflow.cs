@@ -8,8 +8,7 @@ namespace MiveVo.Application.Workflows;
 
 /// <summary>
 /// Pair with the pharmacy by code, persist the session + catalog snapshot, and restore both on
-/// start so a brief API outage or the spends app closing does not lose the work in progress
-/// (task spec: "восстановление после обрыва").
+/// start so a brief API outage or the spends app closing does not lose the work in progress.
 /// </summary>
 public sealed class PairingWorkflow
 {
@@ -39,27 +38,27 @@ public sealed class PairingWorkflow
             return "Введите код подключения.";
         }
 
-        var (session, error) = await api.ClaimPairingAsync(code.Trim(), deviceName, ct);
-        if (session is null)
+        var (claim, error) = await api.ClaimPairingAsync(code.Trim(), deviceName, ct);
+        if (claim is null)
         {
             return error ?? "Не удалось подключиться. Попробуйте ещё раз.";
         }
 
-        var pair = new AiSession(
-            session.AccessToken,
-            session.ExpiresAtUtc,
-            new PharmacyInfo(session.StoreId, session.StoreName, session.StoreAddress, session.StorePhone),
+        var session = new AiSession(
+            claim.AccessToken,
+            claim.ExpiresAtUtc,
+            new PharmacyInfo(claim.StoreId, claim.StoreName, claim.StoreAddress, claim.StorePhone),
             deviceName);
 
         // Until the catalog arrives the session runs on an empty provisional index.
-        sessionState.Start(pair, new CatalogIndex(Array.Empty<CatalogProduct>()) { IsProvisional = true });
+        sessionState.Start(session, new CatalogIndex(Array.Empty<CatalogProduct>()) { IsProvisional = true });
 
         // The snapshot is part of pairing, not an optional refinement: below the catalog
         // threshold upload and listing are hard-gated and the AI gets no approved-product
         // context, so continuing without it would strand the operator with a session that can
         // neither scan nor upload. A failed snapshot therefore ends the session and fails the
         // claim; re-entering the code is cheap and retries the whole thing.
-        var (snapshot, snapshotError) = await api.DownloadSnapshotAsync(session.StoreId, ct);
+        var (snapshot, snapshotError) = await api.DownloadSnapshotAsync(claim.StoreId, ct);
         if (snapshot is null)
         {
             sessionState.End();
@@ -68,7 +67,7 @@ public sealed class PairingWorkflow
 
         // This replaces the provisional empty index started above with the downloaded catalogue,
         // for the same session.
-        sessionState.Start(pair, SnapshotMapper.ToCatalogIndex(snapshot));
+        sessionState.Start(session, SnapshotMapper.ToCatalogIndex(snapshot));
 
         // A write failure is ignored deliberately: the cache is an offline convenience, not a
         // condition for pairing itself.
@@ -77,7 +76,7 @@ public sealed class PairingWorkflow
             // The two keys are written separately, so the session can end up cached without a
             // snapshot. TryRestoreAsync covers that case by re-downloading, or by ending the
             // session if the store cannot be reached.
-            cache.Set(SessionKey, JsonSerializer.SerializeToUtf8Bytes(pair, Json));
+            cache.Set(SessionKey, JsonSerializer.SerializeToUtf8Bytes(session, Json));
             cache.Set(SnapshotKey, JsonSerializer.SerializeToUtf8Bytes(snapshot, Json));
         }
         catch
