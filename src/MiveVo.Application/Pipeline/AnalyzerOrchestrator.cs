@@ -119,7 +119,7 @@ public sealed class AnalyzerOrchestrator : IImageAnalyzer
             });
         }
 
-        // Dossier: try to recognise quantity per product and group identical repeats. A corner
+        // Try to recognise quantity per product and group identical repeats. A corner
         // shelf photo of ten jars must not become ten rows the operator retypes one by one.
         var clustered = ClusterQuantities(items);
 

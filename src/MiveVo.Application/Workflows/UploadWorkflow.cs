@@ -9,7 +9,7 @@ namespace MiveVo.Application.Workflows;
 /// Turn confirmed shelf items into one idempotent <c>POST /connect/stock-intakes</c> call.
 ///
 /// The intake id is generated once per queue item and reused on retry, so restarting after a
-/// network failure can never double the stock (task spec). Confirmed items are marked Uploaded;
+/// network failure can never double the stock. Confirmed items are marked Uploaded;
 /// photo retention is decided by the queue (uploaded photos are pruned locally, nothing leaves
 /// the phone afterwards).
 /// </summary>
@@ -99,7 +99,7 @@ public sealed class UploadWorkflow
 
     /// <summary>
     /// Rows the operator confirmed as new catalogue products are created by spends-and-debts as
-    /// <i>suggestions</i> ("not yet shelved"). The dossier promises a photo on confirm, so we push
+    /// <i>suggestions</i> ("not yet shelved"). A new product gets a photo on confirm, so we push
     /// the AI's cropped product photo onto each such product once it exists. Best-effort: the
     /// stock itself is already committed, so an individual photo failure is reported but does not
     /// fail the upload. Rows that match an existing product are skipped.
@@ -113,7 +113,7 @@ public sealed class UploadWorkflow
         var ids = result.ProductIds;
         if (ids is null)
         {
-            // Dossier-era server without the ids list: nothing to attach photos to.
+            // An older server without the ids list: nothing to attach photos to.
             return (uploaded, failures);
         }
 

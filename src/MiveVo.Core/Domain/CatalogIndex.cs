@@ -1,7 +1,7 @@
 namespace MiveVo.Core.Domain;
 
 /// <summary>
-/// Lookup structures over the snapshot's product list (§5.1: barcode exact
+/// Lookup structures over the snapshot's product list (barcode exact
 /// match and the product index come from the snapshot, no server round-trip).
 /// </summary>
 /// <remarks>
@@ -99,7 +99,7 @@ public sealed class CatalogIndex
 
     /// <summary>
     /// Catalog text normalisation, the client half of the dataset contract's
-    /// one (../../dataset/HANDOFF.md): trim, lowercase, fold ё→е, collapse
+    /// one: trim, lowercase, fold ё→е, collapse
     /// whitespace — which also covers non-breaking space and other
     /// <see cref="char.IsWhiteSpace"/> characters.
     /// </summary>

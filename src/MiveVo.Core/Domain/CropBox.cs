@@ -5,7 +5,7 @@ namespace MiveVo.Core.Domain;
 /// </summary>
 /// <remarks>
 /// The service reports detections in the coordinate space of the image it was
-/// given, possibly downscaled (§5.1: full-size stills rarely survive the upload
+/// given, possibly downscaled (full-size stills rarely survive the upload
 /// budget). Normalising at this boundary keeps every later step — cropping for
 /// vision, OCR, rendering the overlay — independent of whatever resolution the
 /// camera or the service happened to use.

@@ -1,7 +1,7 @@
 namespace MiveVo.Core.Domain;
 
 /// <summary>
-/// On-device OCR output (§5.1: OCR runs on the phone so only short outcome
+/// On-device OCR output (OCR runs on the phone so only short outcome
 /// strings cross the network).
 /// </summary>
 public sealed record OcrBlock(string Text, double Confidence, CropBox Box);

@@ -103,7 +103,6 @@ public static class IntakeDraftBuilder
             sources.Add(item);
         }
 
-        var request = new StockIntakeRequestDto(storeId, rows, intakeId);
-        return new Draft(request, sources);
+        return new Draft(new StockIntakeRequestDto(storeId, rows, intakeId), sources);
     }
 }

@@ -11,7 +11,7 @@ namespace MiveVo.Core.Services;
 /// <remarks>
 /// <para>
 /// Auto-confirmed positions are skipped by default: the point of the
-/// implementation contract (§5.1) is that the cashier reviews only what the
+/// implementation contract is that the cashier reviews only what the
 /// server could not prove, not every line of every check.
 /// </para>
 /// <para>
@@ -53,7 +53,7 @@ public sealed class ReviewSession
             .OrderBy(x => Rank(x.Status))
             .ToList();
 
-        // Unknown detail must not be shipped as a wrong fact (§5.1, same
+        // Unknown detail must not be shipped as a wrong fact (same
         // rule the verifier's evaluation ledger enforces server-side): an
         // auto-confirmed position may name a product, but the line still
         // needs a price and a confirmed quantity before it may be sent as a
