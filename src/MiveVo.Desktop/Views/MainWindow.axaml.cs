@@ -8,7 +8,7 @@ namespace MiveVo.Desktop.Views;
 
 public sealed partial class MainWindow : Window
 {
-    private ISessionState? _session;
+    private ISessionState? _sessionState;
 
     public MainWindow()
     {
@@ -22,7 +22,7 @@ public sealed partial class MainWindow : Window
     private void OnAnyActivity(object? sender, RoutedEventArgs e)
     {
         // Resolved lazily on first activity; if unregistered, nothing is notified.
-        _session ??= App.Services.GetService<ISessionState>();
-        _session?.NotifyActivity();
+        _sessionState ??= App.Services.GetService<ISessionState>();
+        _sessionState?.NotifyActivity();
     }
 }
